@@ -16,12 +16,14 @@ namespace LMCface.Tests
         public const int CamerasPerCone = 12; // LMCface Settings' default
         public readonly Mesh Relief = FaceRelief.Build();
         public readonly GH_Component Unmoved, Oriented;
+        public static readonly string DebugFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Temp", "LMCface_debug");
 
         public FaceRuns()
         {
             // Left for the README's example: mono example/bin/Debug/net48/LMCfaceExample.exe tests/bin/Debug/net48/astronaut_relief.obj
             File.WriteAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "astronaut_relief.obj"),
                 Relief.Vertices.Select(v => $"v {v.X} {v.Y} {v.Z}").Concat(Relief.Faces.Select(f => $"f {f.A + 1} {f.B + 1} {f.C + 1} {f.D + 1}")));
+            if (Directory.Exists(DebugFolder)) Directory.Delete(DebugFolder, true); // no images from an earlier run
             Unmoved = Run(0, false);
             Oriented = Run(1, true);
         }
@@ -90,9 +92,8 @@ namespace LMCface.Tests
         [Fact]
         public void DebugImagesAreWrittenWhenAsked()
         {
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Temp", "LMCface_debug");
-            Assert.NotEmpty(Directory.GetFiles(folder, "ORIENT_*.png"));
-            Assert.Equal(3 * FaceRuns.CamerasPerCone, Directory.GetFiles(folder, "FINAL_*.png").Length);
+            Assert.NotEmpty(Directory.GetFiles(FaceRuns.DebugFolder, "ORIENT_*.png"));
+            Assert.Equal(3 * FaceRuns.CamerasPerCone, Directory.GetFiles(FaceRuns.DebugFolder, "FINAL_*.png").Length);
         }
     }
 }

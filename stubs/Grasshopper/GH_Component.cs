@@ -25,8 +25,7 @@ namespace Grasshopper.Kernel
     /// VolatileData what flows in (wired or set by the host) or what the component put out.</summary>
     public class GH_Param
     {
-        public string Name, NickName, Description, TypeName;
-        public GH_ParamAccess Access;
+        public string Name, NickName, TypeName;
         public bool Optional;
         public object PersistentData, VolatileData;
     }
@@ -89,7 +88,7 @@ namespace Grasshopper.Kernel
 
             private int Add(string type, string name, string nickname, string description, GH_ParamAccess access, object defaultValue)
             {
-                _params.Add(new GH_Param { TypeName = type, Name = name, NickName = nickname, Description = description, Access = access, PersistentData = defaultValue });
+                _params.Add(new GH_Param { TypeName = type, Name = name, NickName = nickname, PersistentData = defaultValue });
                 return _params.Count - 1;
             }
 
@@ -108,7 +107,7 @@ namespace Grasshopper.Kernel
 
             private int Add(string type, string name, string nickname, string description, GH_ParamAccess access)
             {
-                _params.Add(new GH_Param { TypeName = type, Name = name, NickName = nickname, Description = description, Access = access });
+                _params.Add(new GH_Param { TypeName = type, Name = name, NickName = nickname });
                 return _params.Count - 1;
             }
 

@@ -19,7 +19,6 @@ namespace Rhino.Geometry
     {
         public int FaceIndex;
         public double[] T = new double[4];
-        public Point3d Point;
     }
 
     public class Mesh
@@ -129,7 +128,7 @@ namespace Rhino.Geometry
                 if (squared >= bestSquared) continue;
                 bestSquared = squared;
                 int source = sources[i / 9];
-                best = new MeshPoint { FaceIndex = source / 2, Point = q };
+                best = new MeshPoint { FaceIndex = source / 2 };
                 for (int k = 0; k < 3; k++) best.T[TriangleCorners[source % 2][k]] = w[k];
             }
             return best;
