@@ -86,18 +86,18 @@ namespace Grasshopper.Kernel
 
             public GH_Param this[int index] => _params[index];
 
-            private int Add(string type, string name, string nickname, string description, GH_ParamAccess access, object defaultValue)
+            private int Add(string type, string name, string nickname, object defaultValue)
             {
                 _params.Add(new GH_Param { TypeName = type, Name = name, NickName = nickname, PersistentData = defaultValue });
                 return _params.Count - 1;
             }
 
-            public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Mesh", name, nickname, description, access, null);
-            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Point", name, nickname, description, access, null);
-            public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Generic", name, nickname, description, access, null);
-            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int defaultValue) => Add("Integer", name, nickname, description, access, defaultValue);
-            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double defaultValue) => Add("Number", name, nickname, description, access, defaultValue);
-            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool defaultValue) => Add("Boolean", name, nickname, description, access, defaultValue);
+            public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Mesh", name, nickname, null);
+            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Point", name, nickname, null);
+            public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Generic", name, nickname, null);
+            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int defaultValue) => Add("Integer", name, nickname, defaultValue);
+            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double defaultValue) => Add("Number", name, nickname, defaultValue);
+            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool defaultValue) => Add("Boolean", name, nickname, defaultValue);
         }
 
         public class GH_OutputParamManager
@@ -105,19 +105,19 @@ namespace Grasshopper.Kernel
             private readonly List<GH_Param> _params;
             internal GH_OutputParamManager(List<GH_Param> list) { _params = list; }
 
-            private int Add(string type, string name, string nickname, string description, GH_ParamAccess access)
+            private int Add(string type, string name, string nickname)
             {
                 _params.Add(new GH_Param { TypeName = type, Name = name, NickName = nickname });
                 return _params.Count - 1;
             }
 
-            public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Mesh", name, nickname, description, access);
-            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Point", name, nickname, description, access);
-            public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Generic", name, nickname, description, access);
-            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Integer", name, nickname, description, access);
-            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Number", name, nickname, description, access);
-            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Text", name, nickname, description, access);
-            public int AddTransformParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Transform", name, nickname, description, access);
+            public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Mesh", name, nickname);
+            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Point", name, nickname);
+            public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Generic", name, nickname);
+            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Integer", name, nickname);
+            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Number", name, nickname);
+            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Text", name, nickname);
+            public int AddTransformParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Transform", name, nickname);
         }
     }
 }
