@@ -893,7 +893,7 @@ namespace LMCface
                 tempRight = Vector3d.CrossProduct(tempUp, toward);
                 tempRight.Unitize();
 
-                Vector3d rotatedUp = tempUp * Math.Cos(rotRad) + tempRight * Math.Sin(rotRad);
+                Vector3d rotatedUp = tempUp * Math.Cos(rotRad) - tempRight * Math.Sin(rotRad);
                 rotatedUp.Unitize();
 
                 ReferenceFrame frame = new ReferenceFrame
@@ -960,7 +960,7 @@ namespace LMCface
                         rotationUsed = rotationUsed,
                         quality = CalculateDetectionQuality(landmarks, res),
                         frame = CalculateReferenceFrameFromLandmarks(
-                            landmarks, 0, render.CameraPosition, meshCenter, res)
+                            landmarks, rotationUsed, render.CameraPosition, meshCenter, res)
                     };
                     return (det, render.VertexIndex);
                 }

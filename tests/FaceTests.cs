@@ -10,11 +10,12 @@ using Xunit;
 
 namespace LMCface.Tests
 {
-    /// <summary>The face relief through LMCface twice, as a user wires it: LMCface Settings into S, OI = 0 and OI = 1.</summary>
+    /// <summary>The face relief through LMCface twice, as a user wires it: LMCface Settings into S, OI = 0 and, turned a quarter in its own plane, OI = 1.</summary>
     public class FaceRuns
     {
         public const int CamerasPerCone = 12; // LMCface Settings' default
         public readonly Mesh Relief = FaceRelief.Build();
+        public static readonly Transform QuarterTurn = Transform.Rotation(Math.PI / 2, Vector3d.ZAxis, Point3d.Origin);
         public readonly GH_Component Unmoved, Oriented;
         public static readonly string DebugFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Temp", "LMCface_debug");
 
@@ -24,14 +25,16 @@ namespace LMCface.Tests
             File.WriteAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "astronaut_relief.obj"),
                 Relief.Vertices.Select(v => $"v {v.X} {v.Y} {v.Z}").Concat(Relief.Faces.Select(f => $"f {f.A + 1} {f.B + 1} {f.C + 1} {f.D + 1}")));
             if (Directory.Exists(DebugFolder)) Directory.Delete(DebugFolder, true); // no images from an earlier run
-            Unmoved = Run(0, false);
-            Oriented = Run(1, true);
+            Unmoved = Run(Transform.Identity, 0, false);
+            Oriented = Run(QuarterTurn, 1, true);
         }
 
-        GH_Component Run(int orientIterations, bool debugImages)
+        GH_Component Run(Transform turn, int orientIterations, bool debugImages)
         {
             var settings = Host.Solve("LMCface Settings", ("VA", 15.0), ("DBG", debugImages));
-            return Host.Solve("LMCface", ("M", Relief.DuplicateMesh()), ("OI", orientIterations), ("S", settings.Output("S")));
+            var mesh = Relief.DuplicateMesh();
+            mesh.Transform(turn);
+            return Host.Solve("LMCface", ("M", mesh), ("OI", orientIterations), ("S", settings.Output("S")));
         }
     }
 
@@ -75,6 +78,7 @@ namespace LMCface.Tests
             var transform = (Transform)_runs.Oriented.Output("T");
             var mesh = (Mesh)_runs.Oriented.Output("M");
             Point3d moved = _runs.Relief.Vertices[1234];
+            moved.Transform(FaceRuns.QuarterTurn);
             moved.Transform(transform);
             Assert.InRange(moved.DistanceTo(mesh.Vertices[1234]), 0, 1e-3);
         }
