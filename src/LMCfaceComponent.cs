@@ -655,7 +655,7 @@ namespace LMCface
 
                     foreach (var (det, vertexIdx) in results)
                     {
-                        var faceDet = CreateFaceDetectionData(det, 2, vertexIdx, curCenter, res, mesh);
+                        var faceDet = CreateFaceDetectionData(det, 2, vertexIdx, curCenter, res, mesh, headSize);
                         if (faceDet.confidence > bestCube.confidence || !bestCube.success)
                         {
                             bestCube = faceDet;
@@ -710,7 +710,7 @@ namespace LMCface
 
                 foreach (var (det, vertexIdx) in results)
                 {
-                    var faceDet = CreateFaceDetectionData(det, 3, vertexIdx, center, res, mesh);
+                    var faceDet = CreateFaceDetectionData(det, 3, vertexIdx, center, res, mesh, headSize);
                     if (faceDet.confidence > best.confidence)
                     {
                         best = faceDet;
@@ -821,7 +821,7 @@ namespace LMCface
 
                 foreach (var (det, vertexIdx) in results)
                 {
-                    var faceDet = CreateFaceDetectionData(det, 3, vertexIdx, center, res, mesh);
+                    var faceDet = CreateFaceDetectionData(det, 3, vertexIdx, center, res, mesh, headSize);
                     if (faceDet.confidence > bestResult.confidence)
                         bestResult = faceDet;
                 }
@@ -1026,7 +1026,7 @@ namespace LMCface
         /// </summary>
         private FaceDetectionData CreateFaceDetectionData(
             CoarseDetection det, int level, int vertexIndex,
-            Point3d curCenter, int imgSize, Mesh mesh)
+            Point3d curCenter, int imgSize, Mesh mesh, double targetSize = 0)
         {
             var data = new FaceDetectionData
             {
@@ -1045,7 +1045,7 @@ namespace LMCface
             {
                 data.faceCenter = CalculateFaceCenterFromLandmarks(
                     det.landmarks2D, det.rotationUsed, det.cameraPosition,
-                    curCenter, imgSize, mesh, det.frame);
+                    curCenter, imgSize, mesh, det.frame, targetSize);
             }
 
             return data;
@@ -1143,7 +1143,7 @@ namespace LMCface
         /// </summary>
         private Point3d CalculateFaceCenterFromLandmarks(
             List<Point> landmarks, int rotation, Point3d camPos, Point3d curCenter,
-            int imgSize, Mesh mesh, ReferenceFrame frame)
+            int imgSize, Mesh mesh, ReferenceFrame frame, double targetSize = 0)
         {
             if (landmarks == null || landmarks.Count < 68)
                 return Point3d.Unset;
@@ -1165,7 +1165,7 @@ namespace LMCface
                 float canY = (float)(cy + rx * sin + ry * cos);
 
                 // Raycast to find 3D position
-                Point3d hit = ProjectLandmarkToMesh(camPos, curCenter, canX, canY, imgSize, mesh, frame);
+                Point3d hit = ProjectLandmarkToMesh(camPos, curCenter, canX, canY, imgSize, mesh, frame, targetSize);
                 if (hit != Point3d.Unset)
                     hit3d.Add(hit);
             }
