@@ -178,7 +178,7 @@ namespace LMCface
                     Mesh currentMesh = inputMesh.DuplicateMesh();
                     Transform meshTransform = Transform.Identity;
                     List<Point3d> finalLandmarks = null;
-                    var landmarkConfidences = new DataTree<string>();
+                    var rawPoints = new DataTree<string>();
                     double[] finalConfidence = new double[68];
 
                     // ===== MULTI-ITERATION LOOP =====
@@ -238,7 +238,7 @@ namespace LMCface
                         }
 
                         // ===== Build Raw Matrix Output Tree with cone subtrees =====
-                        landmarkConfidences = new DataTree<string>();
+                        rawPoints = new DataTree<string>();
 
                         // Group detections by camera for fast lookup
                         var detectionLookup = allDetections
@@ -266,7 +266,7 @@ namespace LMCface
                                 // Not valid for this cone = empty string in tree
                                 if (!validLandmarks.Contains(landmarkIdx))
                                 {
-                                    landmarkConfidences.Add("", path);
+                                    rawPoints.Add("", path);
                                     continue;
                                 }
 
@@ -275,18 +275,18 @@ namespace LMCface
                                 {
                                     if (det.Position3D != Point3d.Unset && !det.IsBackface)
                                     {
-                                        landmarkConfidences.Add($"{{{det.Position3D.X}, {det.Position3D.Y}, {det.Position3D.Z}}}", path);
+                                        rawPoints.Add($"{{{det.Position3D.X}, {det.Position3D.Y}, {det.Position3D.Z}}}", path);
                                     }
                                     else
                                     {
                                         // Detection failed or no mesh hit = null
-                                        landmarkConfidences.Add(null, path);
+                                        rawPoints.Add(null, path);
                                     }
                                 }
                                 else
                                 {
                                     // No detection for this landmark = null
-                                    landmarkConfidences.Add(null, path); 
+                                    rawPoints.Add(null, path); 
                                 }
                             }
                         }
@@ -350,7 +350,7 @@ namespace LMCface
                     DA.SetData(0, finalMesh);
                     DA.SetDataList(1, finalLandmarks ?? new List<Point3d>());   // Landmarks
                     DA.SetData(2, finalTransform);                              // Transform (identity if OI=0)
-                    DA.SetDataTree(3, landmarkConfidences);                     // Raw detections with cone subtrees
+                    DA.SetDataTree(3, rawPoints);                               // Raw detections with cone subtrees
                     DA.SetDataList(4, finalConfidence.ToList());                // Final weighted confidence
 
                 }
@@ -636,7 +636,7 @@ namespace LMCface
 
             // Calculate camera radius using fixed headBBoxSize
             double headSize = GetHeadBBoxSizeInDocumentUnits();
-            double cameraRadius = headSize * COARSE_CONTRAST;
+            double cameraRadius = headSize * COARSE_DISTANCE_FACTOR;
 
             FaceDetectionData bestResult = initDet;
 
@@ -739,11 +739,11 @@ namespace LMCface
 
             // Calculate camera radius using fixed headBBoxSize
             double headSize = GetHeadBBoxSizeInDocumentUnits();
-            double cameraRadius = headSize * COARSE_CONTRAST;
+            double cameraRadius = headSize * COARSE_DISTANCE_FACTOR;
 
             // Direction from center toward the detecting camera
-            Vector3d camToCenter = initDet.cameraPosition - center;
-            camToCenter.Unitize();
+            Vector3d centerToCam = initDet.cameraPosition - center;
+            centerToCam.Unitize();
 
             // Calculate original center cone "up" direction (from frame)
             Vector3d up, right;
@@ -757,18 +757,18 @@ namespace LMCface
             else
             {
                 // Fallback: compute from camera direction
-                if (Math.Abs(camToCenter * Vector3d.ZAxis) < 0.9)
+                if (Math.Abs(centerToCam * Vector3d.ZAxis) < 0.9)
                 {
-                    right = Vector3d.CrossProduct(Vector3d.ZAxis, camToCenter);
+                    right = Vector3d.CrossProduct(Vector3d.ZAxis, centerToCam);
                     right.Unitize();
-                    up = Vector3d.CrossProduct(camToCenter, right);
+                    up = Vector3d.CrossProduct(centerToCam, right);
                     up.Unitize();
                 }
                 else
                 {
-                    right = Vector3d.CrossProduct(Vector3d.YAxis, camToCenter);
+                    right = Vector3d.CrossProduct(Vector3d.YAxis, centerToCam);
                     right.Unitize();
-                    up = Vector3d.CrossProduct(camToCenter, right);
+                    up = Vector3d.CrossProduct(centerToCam, right);
                     up.Unitize();
                 }
             }
@@ -778,10 +778,10 @@ namespace LMCface
             // Create 4 tilted directions: toward +up, -up, +right, -right
             Vector3d[] rotatedDirs = new Vector3d[4];
             
-            Vector3d dir1 = camToCenter * Math.Cos(angle15) + up * Math.Sin(angle15); // tilt toward +up
-            Vector3d dir2 = camToCenter * Math.Cos(angle15) - up * Math.Sin(angle15); // tilt toward -up
-            Vector3d dir3 = camToCenter * Math.Cos(angle15) + right * Math.Sin(angle15); // tilt toward +right
-            Vector3d dir4 = camToCenter * Math.Cos(angle15) - right * Math.Sin(angle15); // tilt toward -right
+            Vector3d dir1 = centerToCam * Math.Cos(angle15) + up * Math.Sin(angle15); // tilt toward +up
+            Vector3d dir2 = centerToCam * Math.Cos(angle15) - up * Math.Sin(angle15); // tilt toward -up
+            Vector3d dir3 = centerToCam * Math.Cos(angle15) + right * Math.Sin(angle15); // tilt toward +right
+            Vector3d dir4 = centerToCam * Math.Cos(angle15) - right * Math.Sin(angle15); // tilt toward -right
             
             rotatedDirs[0] = dir1;
             rotatedDirs[1] = dir2;
@@ -989,17 +989,17 @@ namespace LMCface
                 if (_debugImages)
                 {
                     string path = _debugPath;
-                    string fileNameLocal = Path.Combine(path, $"ORIENT_B{level}_{_orientImageCounter++:D4}_v{render.VertexIndex}.png");
+                    string fileName = Path.Combine(path, $"ORIENT_B{level}_{_orientImageCounter++:D4}_v{render.VertexIndex}.png");
                     if (landmarks != null)
                     {
                         using (var annotated = AnnotateOrientImage(render.Image, landmarks, level, "B", render.VertexIndex, 0))
                         {
-                            annotated.Save(fileNameLocal, System.Drawing.Imaging.ImageFormat.Png);
+                            annotated.Save(fileName, System.Drawing.Imaging.ImageFormat.Png);
                         }
                     }
                     else
                     {
-                        render.Image.Save(fileNameLocal, System.Drawing.Imaging.ImageFormat.Png);
+                        render.Image.Save(fileName, System.Drawing.Imaging.ImageFormat.Png);
                     }
                 }
 
@@ -1098,12 +1098,12 @@ namespace LMCface
             if (landmarks == null || landmarks.Count < 68) return frame;
 
             // Get 2D landmark positions
-            Point outerCorner = landmarks[36]; // Outer corner of one eye
-            Point innerCorner = landmarks[45];  // Outer corner of the other eye
+            Point leftCorner = landmarks[36]; // Outer corner of one eye
+            Point rightCorner = landmarks[45];  // Outer corner of the other eye
 
             // Calculate 2D direction vector in image coordinates
-            double dx = innerCorner.X - outerCorner.X;
-            double dy = innerCorner.Y - outerCorner.Y;
+            double dx = rightCorner.X - leftCorner.X;
+            double dy = rightCorner.Y - leftCorner.Y;
 
             // Account for render rotation: rotate vector back to canonical space
             double unrotRad = -rotation * Math.PI / 180.0;
@@ -1121,13 +1121,13 @@ namespace LMCface
                 worldUp = Vector3d.YAxis;
 
             // Screen axes perpendicular to viewDir
-            Vector3d up = Vector3d.CrossProduct(worldUp, viewDir);
-            up.Unitize();
-            Vector3d realWorldUp = Vector3d.CrossProduct(viewDir, up);
-            realWorldUp.Unitize();
+            Vector3d screenRight = Vector3d.CrossProduct(worldUp, viewDir);
+            screenRight.Unitize();
+            Vector3d screenUp = Vector3d.CrossProduct(viewDir, screenRight);
+            screenUp.Unitize();
 
             // Right vector: along the eye-corner line (image Y is inverted)
-            Vector3d right = up * canonicalDx + realWorldUp * -canonicalDy;
+            Vector3d right = screenRight * canonicalDx + screenUp * -canonicalDy;
             right.Unitize();
 
             frame.Right = right;
@@ -1651,16 +1651,16 @@ namespace LMCface
                             }
 
                             // Use grayscale directly for brightness
-                            int coneness = Math.Max(0, Math.Min(255, (int)(brightness * 200) + 55));
-                            if (brushes[coneness] == null)
+                            int gray = Math.Max(0, Math.Min(255, (int)(brightness * 200) + 55));
+                            if (brushes[gray] == null)
                             {
-                                var color = Color.FromArgb(coneness, coneness, coneness);
-                                brushes[coneness] = new SolidBrush(color);
-                                pens[coneness] = new Pen(color, 1f);
+                                var color = Color.FromArgb(gray, gray, gray);
+                                brushes[gray] = new SolidBrush(color);
+                                pens[gray] = new Pen(color, 1f);
                             }
 
-                            g.FillPolygon(brushes[coneness], screenPts);
-                            g.DrawPolygon(pens[coneness], screenPts);
+                            g.FillPolygon(brushes[gray], screenPts);
+                            g.DrawPolygon(pens[gray], screenPts);
                         }
                     }
                     finally
@@ -2035,18 +2035,18 @@ namespace LMCface
 
             // Check if face is upside down after transform
             // Eye Y values are averaged; if negative, flip
-            double eyeAvgZ = 0;
+            double eyeAvgY = 0;
             int eyeCount = 0;
             int[] eyeLandmarks = { 36, 37, 38, 39, 40, 41, 42, 43, 44, 45, 46, 47 };
             foreach (int el in eyeLandmarks)
             {
                 if (result.AlignedLandmarks[el] != Point3d.Unset)
                 {
-                    eyeAvgZ += result.AlignedLandmarks[el].Y;
+                    eyeAvgY += result.AlignedLandmarks[el].Y;
                     eyeCount++;
                 }
             }
-            if (eyeCount > 0 && eyeAvgZ / eyeCount < 0)
+            if (eyeCount > 0 && eyeAvgY / eyeCount < 0)
             {
                 // Flip transform to fix upside-down orientation
                 Transform flip = Transform.Rotation(Math.PI, Vector3d.ZAxis, Point3d.Origin);
@@ -2300,7 +2300,7 @@ namespace LMCface
         private const int BACKGROUND_GRAY = 0;              // Black background (perfect for landmark detection)
         private const double HEAD_BBOX_SIZE_MM = 275.0;      // Average human head bbox diagonal in mm
         private const double COARSE_MIN_BRIGHTNESS = 0.05;
-        private const double COARSE_CONTRAST = 1.5;         // Conservative 1.5x headBBoxSize
+        private const double COARSE_DISTANCE_FACTOR = 1.5;  // Conservative 1.5x headBBoxSize
         private int _orientImageCounter = 0;
         private int _finalImageCounter = 0;
         private string _debugPath;
