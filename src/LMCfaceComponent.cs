@@ -1584,17 +1584,17 @@ namespace LMCface
                         Point3d[] pts = new Point3d[numVerts];
                         Vector3d[] normals = new Vector3d[numVerts];
 
-                        pts[0] = (Point3d)mesh.Vertices[face.A];
-                        pts[1] = (Point3d)mesh.Vertices[face.B];
-                        pts[2] = (Point3d)mesh.Vertices[face.C];
-                        normals[0] = (Vector3d)mesh.Normals[face.A];
-                        normals[1] = (Vector3d)mesh.Normals[face.B];
-                        normals[2] = (Vector3d)mesh.Normals[face.C];
+                        pts[0] = mesh.Vertices[face.A];
+                        pts[1] = mesh.Vertices[face.B];
+                        pts[2] = mesh.Vertices[face.C];
+                        normals[0] = mesh.Normals[face.A];
+                        normals[1] = mesh.Normals[face.B];
+                        normals[2] = mesh.Normals[face.C];
 
                         if (face.IsQuad)
                         {
-                            pts[3] = (Point3d)mesh.Vertices[face.D];
-                            normals[3] = (Vector3d)mesh.Normals[face.D];
+                            pts[3] = mesh.Vertices[face.D];
+                            normals[3] = mesh.Normals[face.D];
                         }
 
                         // Backface culling - check if face pointing away from camera
