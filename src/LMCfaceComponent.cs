@@ -778,15 +778,10 @@ namespace LMCface
             // Create 4 tilted directions: toward +up, -up, +right, -right
             Vector3d[] rotatedDirs = new Vector3d[4];
             
-            Vector3d dir1 = centerToCam * Math.Cos(angle15) + up * Math.Sin(angle15); // tilt toward +up
-            Vector3d dir2 = centerToCam * Math.Cos(angle15) - up * Math.Sin(angle15); // tilt toward -up
-            Vector3d dir3 = centerToCam * Math.Cos(angle15) + right * Math.Sin(angle15); // tilt toward +right
-            Vector3d dir4 = centerToCam * Math.Cos(angle15) - right * Math.Sin(angle15); // tilt toward -right
-            
-            rotatedDirs[0] = dir1;
-            rotatedDirs[1] = dir2;
-            rotatedDirs[2] = dir3;
-            rotatedDirs[3] = dir4;
+            rotatedDirs[0] = centerToCam * Math.Cos(angle15) + up * Math.Sin(angle15); // tilt toward +up
+            rotatedDirs[1] = centerToCam * Math.Cos(angle15) - up * Math.Sin(angle15); // tilt toward -up
+            rotatedDirs[2] = centerToCam * Math.Cos(angle15) + right * Math.Sin(angle15); // tilt toward +right
+            rotatedDirs[3] = centerToCam * Math.Cos(angle15) - right * Math.Sin(angle15); // tilt toward -right
 
             // Normalize
             for (int i = 0; i < 4; i++) rotatedDirs[i].Unitize();
@@ -799,8 +794,6 @@ namespace LMCface
                 for (int i = 0; i < 4; i++)
                 {
                     Point3d camPos = center + rotatedDirs[i] * cameraRadius;
-                    Vector3d cameraToCenter = center - camPos;
-                    cameraToCenter.Unitize();
 
                     // Keep the reference frame up for the render
                     Vector3d renderUp = initDet.frame.IsValid ? initDet.frame.Up : up;
@@ -935,8 +928,7 @@ namespace LMCface
                 // Save orient debug image
                 if (_debugImages)
                 {
-                    string path = _debugPath;
-                    string fileName = Path.Combine(path, $"ORIENT_A{level}_{_orientImageCounter++:D4}_v{render.VertexIndex}_rot{rotationUsed}.png");
+                    string fileName = Path.Combine(_debugPath, $"ORIENT_A{level}_{_orientImageCounter++:D4}_v{render.VertexIndex}_rot{rotationUsed}.png");
                     if (landmarks != null)
                     {
                         using (var annotated = AnnotateOrientImage(render.Image, landmarks, level, "A", render.VertexIndex, rotationUsed))
@@ -988,8 +980,7 @@ namespace LMCface
                 // Save orient debug image
                 if (_debugImages)
                 {
-                    string path = _debugPath;
-                    string fileName = Path.Combine(path, $"ORIENT_B{level}_{_orientImageCounter++:D4}_v{render.VertexIndex}.png");
+                    string fileName = Path.Combine(_debugPath, $"ORIENT_B{level}_{_orientImageCounter++:D4}_v{render.VertexIndex}.png");
                     if (landmarks != null)
                     {
                         using (var annotated = AnnotateOrientImage(render.Image, landmarks, level, "B", render.VertexIndex, 0))
@@ -1433,13 +1424,12 @@ namespace LMCface
                         ConeType.Left => "LFT",
                         _ => "UNK"
                     };
-                    string folder = _debugPath;
                     if (landmarks != null)
                     {
                         using (var annotated = AnnotateFineImage(cameraImage, landmarks.ToArray(), camera,
                                                                 validLandmarks, ignoredLandmarks, resolution, results))
                         {
-                            string fileName = Path.Combine(folder, $"FINAL_{coneShort}_{_finalImageCounter++:D4}.png");
+                            string fileName = Path.Combine(_debugPath, $"FINAL_{coneShort}_{_finalImageCounter++:D4}.png");
                             annotated.Save(fileName, System.Drawing.Imaging.ImageFormat.Png);
                         }
                     }
@@ -1448,7 +1438,7 @@ namespace LMCface
                         // No face detected - save image with NO FACE annotation
                         using (var annotated = AnnotateNoFaceImage(cameraImage, camera))
                         {
-                            string fileName = Path.Combine(folder, $"FINAL_{coneShort}_{_finalImageCounter++:D4}_NOFACE.png");
+                            string fileName = Path.Combine(_debugPath, $"FINAL_{coneShort}_{_finalImageCounter++:D4}_NOFACE.png");
                             annotated.Save(fileName, System.Drawing.Imaging.ImageFormat.Png);
                         }
                     }
