@@ -1225,7 +1225,7 @@ namespace LMCface
 
             // Calculate vertical FOV
             double effectiveSize = targetSize > 0 ? targetSize : mesh.GetBoundingBox(true).Diagonal.Length;
-            double scale = Math.Min(imageSize, imageSize) * 0.8 / effectiveSize;
+            double scale = imageSize * 0.8 / effectiveSize;
 
             // Pixel to world offset
             double worldX = (pixelX - imageSize / 2.0) / scale;
@@ -1502,7 +1502,7 @@ namespace LMCface
 
                 using (Graphics g = System.Drawing.Graphics.FromImage(bmp))
                 {
-                    g.Clear(Color.FromArgb(255, 0, 0, 0));
+                    g.Clear(Color.FromArgb(255, BACKGROUND_GRAY, BACKGROUND_GRAY, BACKGROUND_GRAY));
                     g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
 
                     // Camera coordinate system: 
